@@ -1,0 +1,12 @@
+namespace MaterialManager.Models;
+
+public class Collection
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = string.Empty;
+    public string? Description { get; set; }
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    public bool IsSmartCollection { get; set; }
+    public string? FilterJson { get; set; }
+    public List<Asset> Assets { get; set; } = new();
+}

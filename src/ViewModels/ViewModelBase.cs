@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace MaterialManager.ViewModels;
+
+public abstract class ViewModelBase : ObservableObject
+{
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace MaterialManager.Views.Panels;
+
+public partial class MetadataPanel : UserControl
+{
+    public MetadataPanel()
+    {
+        InitializeComponent();
+    }
+}
