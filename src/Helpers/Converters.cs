@@ -1,0 +1,25 @@
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+
+namespace MaterialManager.Helpers;
+
+/// <summary>true → Collapsed, false → Visible。</summary>
+public class InverseBooleanToVisibilityConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+        value is true ? Visibility.Collapsed : Visibility.Visible;
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
+        value is not Visibility.Visible;
+}
+
+/// <summary>null → Collapsed、それ以外 → Visible。</summary>
+public class NullToVisibilityConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+        value is null ? Visibility.Collapsed : Visibility.Visible;
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+}

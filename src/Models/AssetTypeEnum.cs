@@ -1,0 +1,10 @@
+namespace MaterialManager.Models;
+
+public enum AssetTypeEnum
+{
+    Image,
+    Video,
+    Audio,
+    Font,
+    Other
+}

@@ -1,0 +1,7 @@
+namespace MaterialManager.ViewModels;
+
+public enum DeleteModeEnum
+{
+    LibraryOnly,
+    Disk
+}
