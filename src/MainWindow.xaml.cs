@@ -63,6 +63,7 @@ public partial class MainWindow : Window
         vm.Load(); // 現在の値を反映
         var dialog = new SettingsDialog(vm) { Owner = this };
         dialog.ShowDialog();
+        _assetBrowser.ThumbnailSize = _settingsService.LoadSettings().ThumbnailSize;
     }
 
     private void OnKeyboardShortcutsClick(object sender, RoutedEventArgs e)
@@ -155,6 +156,7 @@ public partial class MainWindow : Window
         var dialog = new OpenFileDialog
         {
             Title = "監視フォルダを選択してください",
+            InitialDirectory = _settingsService.LoadSettings().DefaultScanFolder,
             ValidateNames = false,
             CheckFileExists = false,
             CheckPathExists = true,

@@ -13,10 +13,12 @@ namespace MaterialManager.Services;
 public class FileHashService
 {
     private readonly IDbContextFactory<AppDbContext> _dbFactory;
+    private readonly SettingsService _settingsService;
 
-    public FileHashService(IDbContextFactory<AppDbContext> dbFactory)
+    public FileHashService(IDbContextFactory<AppDbContext> dbFactory, SettingsService settingsService)
     {
         _dbFactory = dbFactory;
+        _settingsService = settingsService;
     }
 
     /// <summary>
@@ -53,7 +55,7 @@ public class FileHashService
         int total = items.Count;
         int done = 0;
 
-        await Parallel.ForEachAsync(items, new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct }, async (item, token) =>
+        await Parallel.ForEachAsync(items, new ParallelOptions { MaxDegreeOfParallelism = _settingsService.LoadSettings().MaxConcurrency, CancellationToken = ct }, async (item, token) =>
         {
             var hash = await ComputeHashAsync(item.FilePath, token);
             if (hash != null)
@@ -98,7 +100,7 @@ public class FileHashService
         int total = items.Count;
         int done  = 0;
 
-        await Parallel.ForEachAsync(items, new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct }, async (item, token) =>
+        await Parallel.ForEachAsync(items, new ParallelOptions { MaxDegreeOfParallelism = _settingsService.LoadSettings().MaxConcurrency, CancellationToken = ct }, async (item, token) =>
         {
             var hash = await ComputeHashAsync(item.FilePath, token);
             await using var ctx = await _dbFactory.CreateDbContextAsync(token);

@@ -12,10 +12,12 @@ public class ThumbnailService
     private const int ThumbWidth = 160;
     private const int ThumbHeight = 120;
     private readonly string _cacheDir;
-    private static readonly SemaphoreSlim _throttle = new(4, 4);
+    private readonly SemaphoreSlim _throttle;
 
-    public ThumbnailService()
+    public ThumbnailService(SettingsService settingsService)
     {
+        var maxConcurrency = settingsService.LoadSettings().MaxConcurrency;
+        _throttle = new(maxConcurrency, maxConcurrency);
         _cacheDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "MaterialManager", "thumbnails");

@@ -240,6 +240,7 @@ public partial class AssetBrowserViewModel : ViewModelBase
         // back to the first option.
         _selectedSortOption = SortKeyOptions.FirstOrDefault(o => o.Key == saved.SortKey) ?? SortKeyOptions[0];
         _sortAscending = saved.SortAscending;
+        _thumbnailSize = saved.ThumbnailSize;
 
         // The filter and sort are placed on the default view of Assets, which any other binding to
         // that default view shares.

@@ -12,6 +12,7 @@ public partial class FolderTreeViewModel : ViewModelBase
     private readonly AssetScannerService _scanner;
     private readonly FolderWatcherService _watcher;
     private readonly LogService _log;
+    private readonly SettingsService _settingsService;
 
     public ObservableCollection<WatchFolderItemViewModel> WatchFolders { get; } = [];
 
@@ -21,12 +22,14 @@ public partial class FolderTreeViewModel : ViewModelBase
         WatchFolderService watchFolderService,
         AssetScannerService scanner,
         FolderWatcherService watcher,
-        LogService log)
+        LogService log,
+        SettingsService settingsService)
     {
         _watchFolderService = watchFolderService;
         _scanner = scanner;
         _watcher = watcher;
         _log = log;
+        _settingsService = settingsService;
     }
 
     public async Task LoadAsync()
@@ -47,7 +50,7 @@ public partial class FolderTreeViewModel : ViewModelBase
         if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path)) return;
         if (WatchFolders.Any(f => f.Path.Equals(path, StringComparison.OrdinalIgnoreCase))) return;
 
-        var folder = await _watchFolderService.AddAsync(path);
+        var folder = await _watchFolderService.AddAsync(path, _settingsService.LoadSettings().RecursiveScan);
         var vm = new WatchFolderItemViewModel(folder);
         WatchFolders.Add(vm);
         _log.Info($"監視フォルダ追加: {path}");
