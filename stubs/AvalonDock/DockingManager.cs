@@ -23,11 +23,9 @@ public class DockingManager : Control
 
     private readonly Border _host = new();
     private readonly Dictionary<LayoutPane, TabControl> _panes = [];
-    private LayoutRoot? _layout;
-    private Theme? _theme;
 
-    static DockingManager() =>
-        DefaultStyleKeyProperty.OverrideMetadata(typeof(DockingManager), new FrameworkPropertyMetadata(typeof(DockingManager)));
+    // No template: the manager draws its own single child, _host.
+    static DockingManager() => DefaultStyleKeyProperty.OverrideMetadata(typeof(DockingManager), new FrameworkPropertyMetadata(typeof(DockingManager)));
 
     public DockingManager()
     {
@@ -36,18 +34,14 @@ public class DockingManager : Control
         AddVisualChild(_host);
     }
 
-    public LayoutRoot? Layout
-    {
-        get => _layout;
-        set { _layout = value; if (IsInitialized) Rebuild(); }
-    }
+    public LayoutRoot? Layout { get; set { field = value; if (IsInitialized) Rebuild(); } }
 
     public Theme? Theme
     {
-        get => _theme;
+        get;
         set
         {
-            _theme = value;
+            field = value;
             Resources.MergedDictionaries.Clear();
             if (value is not null) Resources.MergedDictionaries.Add(value.CreateResources());
         }
@@ -57,23 +51,19 @@ public class DockingManager : Control
     protected override Visual GetVisualChild(int index) => _host;
     protected override IEnumerator LogicalChildren => new object[] { _host }.GetEnumerator();
 
-    protected override void OnInitialized(EventArgs e)
-    {
-        base.OnInitialized(e);
-        Rebuild();
-    }
+    protected override void OnInitialized(EventArgs e) { base.OnInitialized(e); Rebuild(); }
 
     private void Rebuild()
     {
-        // Unhook the old view and free every hosted Content before it is hosted again.
+        // Free every hosted Content from its old tab before hosting it again.
         foreach (var (pane, tabs) in _panes)
         {
             pane.ChildrenChanged -= OnChildrenChanged;
-            foreach (TabItem item in tabs.Items) item.Content = null;
+            foreach (TabItem item in tabs.Items) Detach(item);
             tabs.Items.Clear();
         }
         _panes.Clear();
-        _host.Child = _layout?.RootPanel is { } root ? Build(root) : null;
+        _host.Child = Layout?.RootPanel is { } root ? Build(root) : null;
         foreach (var (pane, tabs) in _panes)
         {
             foreach (var content in pane.Items) tabs.Items.Add(CreateTab(content));
@@ -90,54 +80,41 @@ public class DockingManager : Control
             tabs.SetResourceReference(StyleProperty, Theme.PaneStyleKey);
             return _panes[pane] = tabs;
         }
-        if (element is not LayoutPanel panel) return new Grid();
+        var panel = (LayoutPanel)element;
         var horizontal = panel.Orientation == Orientation.Horizontal;
         var grid = new Grid();
-        GridSplitter? previous = null;
-        for (var i = 0; i < panel.Children.Count; i++)
+        var views = new List<(UIElement View, DefinitionBase Definition)>();
+        var splitters = new List<GridSplitter>();
+        foreach (var child in panel.Children)
         {
-            var child = panel.Children[i];
-            GridSplitter? next = null;
-            if (i > 0)
+            if (views.Count > 0)
             {
-                next = new GridSplitter
-                {
-                    ResizeBehavior = GridResizeBehavior.PreviousAndNext,
-                    ResizeDirection = horizontal ? GridResizeDirection.Columns : GridResizeDirection.Rows,
-                    HorizontalAlignment = HorizontalAlignment.Stretch,
-                    VerticalAlignment = VerticalAlignment.Stretch,
-                    Background = Brushes.Transparent,
-                };
-                if (horizontal) next.Width = 4; else next.Height = 4;
-                AddToGrid(grid, horizontal, GridLength.Auto, next);
-                // The first child shares the splitter that follows it.
-                if (i == 1 && grid.Children[0] is TabControl { Tag: Slot first }) grid.Children[0].SetValue(TagProperty, first with { Splitter = next });
+                var splitter = new GridSplitter { ResizeBehavior = GridResizeBehavior.PreviousAndNext, Background = Brushes.Transparent,
+                    ResizeDirection = horizontal ? GridResizeDirection.Columns : GridResizeDirection.Rows, Width = horizontal ? 4 : double.NaN, Height = horizontal ? double.NaN : 4 };
+                splitters.Add(splitter);
+                AddToGrid(grid, horizontal, GridLength.Auto, splitter);
             }
             var size = child is LayoutAnchorablePane a ? (horizontal ? a.DockWidth : a.DockHeight) : new GridLength(1, GridUnitType.Star);
             var view = Build(child);
-            var definition = AddToGrid(grid, horizontal, size, view);
-            if (view is TabControl tabs) tabs.Tag = new Slot(definition, next);
-            previous = next;
+            views.Add((view, AddToGrid(grid, horizontal, size, view)));
         }
+        // A pane folds away with the splitter before it (the first pane: the one after it).
+        for (var i = 0; i < views.Count; i++)
+            if (views[i].View is TabControl tabs) tabs.Tag = new Slot(views[i].Definition, i > 0 ? splitters[i - 1] : splitters.FirstOrDefault());
         return grid;
     }
 
     private static DefinitionBase AddToGrid(Grid grid, bool horizontal, GridLength size, UIElement view)
     {
-        DefinitionBase definition;
-        if (horizontal)
-        {
-            Grid.SetColumn(view, grid.ColumnDefinitions.Count);
-            grid.ColumnDefinitions.Add((ColumnDefinition)(definition = new ColumnDefinition { Width = size }));
-        }
-        else
-        {
-            Grid.SetRow(view, grid.RowDefinitions.Count);
-            grid.RowDefinitions.Add((RowDefinition)(definition = new RowDefinition { Height = size }));
-        }
+        DefinitionBase definition = horizontal ? new ColumnDefinition { Width = size } : new RowDefinition { Height = size };
+        if (definition is ColumnDefinition column) { Grid.SetColumn(view, grid.ColumnDefinitions.Count); grid.ColumnDefinitions.Add(column); }
+        else { Grid.SetRow(view, grid.RowDefinitions.Count); grid.RowDefinitions.Add((RowDefinition)definition); }
         grid.Children.Add(view);
         return definition;
     }
+
+    private static GridLength GetSize(DefinitionBase d) => d is ColumnDefinition c ? c.Width : ((RowDefinition)d).Height;
+    private static void SetSize(DefinitionBase d, GridLength size) { if (d is ColumnDefinition c) c.Width = size; else ((RowDefinition)d).Height = size; }
 
     private TabItem CreateTab(LayoutContent content)
     {
@@ -147,38 +124,37 @@ public class DockingManager : Control
         return item;
     }
 
+    private static TabItem Detach(TabItem item) { item.Content = null; return item; }
+
     private void OnChildrenChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
         var pane = (LayoutPane)sender!;
         var tabs = _panes[pane];
-        // Remove the tabs of items no longer in the pane, then add tabs for new ones at their places.
-        foreach (var item in tabs.Items.Cast<TabItem>().Where(t => !pane.Items.Contains(t.Tag)).ToList())
+        // Drop the tabs of items that left the pane (freeing their Content), then put a tab for each item in its place.
+        var wanted = pane.Items.ToList();
+        foreach (var gone in tabs.Items.Cast<TabItem>().Where(t => !wanted.Contains((LayoutContent)t.Tag)).ToList())
+            tabs.Items.Remove(Detach(gone));
+        for (var i = 0; i < wanted.Count; i++)
         {
-            item.Content = null;
-            tabs.Items.Remove(item);
-        }
-        var index = 0;
-        foreach (var content in pane.Items)
-        {
-            if (index < tabs.Items.Count && ((TabItem)tabs.Items[index]).Tag == content) { index++; continue; }
-            var existing = tabs.Items.Cast<TabItem>().FirstOrDefault(t => t.Tag == content);
-            if (existing is not null) tabs.Items.Remove(existing); else existing = CreateTab(content);
-            tabs.Items.Insert(index++, existing);
-            existing.IsSelected = true;
+            if (i < tabs.Items.Count && ((TabItem)tabs.Items[i]).Tag == wanted[i]) continue;
+            var existing = tabs.Items.Cast<TabItem>().FirstOrDefault(t => t.Tag == wanted[i]);
+            if (existing is not null) tabs.Items.Remove(existing);
+            var tab = existing ?? CreateTab(wanted[i]);
+            tabs.Items.Insert(i, tab);
+            tab.IsSelected = true;
         }
         UpdatePane(tabs);
     }
 
-    /// <summary>Keeps a tab selected, and folds an empty pane (and its splitter) away.</summary>
+    // Keeps a tab selected, and folds an empty pane (and its splitter) away until it has items again.
     private static void UpdatePane(TabControl tabs)
     {
         if (tabs.SelectedIndex < 0 && tabs.Items.Count > 0) tabs.SelectedIndex = 0;
         var empty = tabs.Items.Count == 0;
         if (tabs.Tag is Slot slot && empty != (tabs.Visibility == Visibility.Collapsed))
         {
-            if (empty) slot.Saved = slot.Definition is ColumnDefinition c ? c.Width : ((RowDefinition)slot.Definition).Height;
-            var size = empty ? GridLength.Auto : slot.Saved;
-            if (slot.Definition is ColumnDefinition column) column.Width = size; else ((RowDefinition)slot.Definition).Height = size;
+            if (empty) slot.Saved = GetSize(slot.Definition);
+            SetSize(slot.Definition, empty ? GridLength.Auto : slot.Saved);
             if (slot.Splitter is not null) slot.Splitter.Visibility = empty ? Visibility.Collapsed : Visibility.Visible;
         }
         tabs.Visibility = empty ? Visibility.Collapsed : Visibility.Visible;

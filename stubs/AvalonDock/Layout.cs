@@ -2,7 +2,6 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
@@ -12,10 +11,7 @@ namespace AvalonDock.Layout;
 public abstract class LayoutElement { }
 
 [ContentProperty(nameof(RootPanel))]
-public class LayoutRoot
-{
-    public LayoutPanel? RootPanel { get; set; }
-}
+public class LayoutRoot { public LayoutPanel? RootPanel { get; set; } }
 
 [ContentProperty(nameof(Children))]
 public class LayoutPanel : LayoutElement
@@ -24,7 +20,7 @@ public class LayoutPanel : LayoutElement
     public ObservableCollection<LayoutElement> Children { get; } = [];
 }
 
-/// <summary>A pane shown as tabs; raises ChildrenChanged after its items change.</summary>
+/// <summary>A pane shown as tabs; it owns the items added to it and reports their changes.</summary>
 public abstract class LayoutPane : LayoutElement
 {
     public event NotifyCollectionChangedEventHandler? ChildrenChanged;
@@ -68,11 +64,8 @@ public abstract class LayoutContent : LayoutElement, INotifyPropertyChanged
     public string? Title
     {
         get => _title;
-        set { _title = value; OnPropertyChanged(); }
+        set { _title = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Title))); }
     }
-
-    protected void OnPropertyChanged([CallerMemberName] string? name = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }
 
 public class LayoutDocument : LayoutContent { }
@@ -83,7 +76,7 @@ public class LayoutAnchorable : LayoutContent
     public bool CanHide { get; set; } = true;
     public bool IsHidden { get; private set; }
 
-    /// <summary>Takes this item out of its pane, remembering where it was.</summary>
+    // Takes this item out of its pane; Show() puts it back at the same place.
     public void Hide()
     {
         if (IsHidden || Parent is not LayoutAnchorablePane pane) return;
@@ -92,7 +85,6 @@ public class LayoutAnchorable : LayoutContent
         pane.Children.Remove(this);
     }
 
-    /// <summary>Puts this item back into the pane it was hidden from.</summary>
     public void Show()
     {
         if (!IsHidden || Parent is not LayoutAnchorablePane pane) return;

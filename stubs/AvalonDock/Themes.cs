@@ -12,29 +12,28 @@ public abstract class Theme
     private static readonly ControlTemplate TabTemplate = CreateTabTemplate();
     private readonly Brush _back, _fore, _border, _selected;
 
-    protected Theme(string back, string fore, string border, string selected)
-    {
-        static Brush B(string c) { var b = (Brush)new BrushConverter().ConvertFromString(c)!; b.Freeze(); return b; }
-        (_back, _fore, _border, _selected) = (B(back), B(fore), B(border), B(selected));
-    }
+    protected Theme(string back, string fore, string border, string selected) =>
+        (_back, _fore, _border, _selected) = (ToBrush(back), ToBrush(fore), ToBrush(border), ToBrush(selected));
 
     internal ResourceDictionary CreateResources()
     {
-        var pane = new Style(typeof(TabControl));
-        pane.Setters.Add(new Setter(Control.BackgroundProperty, _back));
-        pane.Setters.Add(new Setter(Control.ForegroundProperty, _fore));
-        pane.Setters.Add(new Setter(Control.BorderBrushProperty, _border));
-        pane.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0)));
-        var tab = new Style(typeof(TabItem));
-        tab.Setters.Add(new Setter(Control.TemplateProperty, TabTemplate));
-        tab.Setters.Add(new Setter(Control.ForegroundProperty, _fore));
-        tab.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.Transparent));
-        var selected = new Trigger { Property = TabItem.IsSelectedProperty, Value = true };
-        selected.Setters.Add(new Setter(Control.BackgroundProperty, _selected));
-        tab.Triggers.Add(selected);
+        var tab = NewStyle<TabItem>((Control.TemplateProperty, TabTemplate), (Control.ForegroundProperty, _fore), (Control.BackgroundProperty, Brushes.Transparent));
+        tab.Triggers.Add(new Trigger { Property = TabItem.IsSelectedProperty, Value = true, Setters = { new Setter(Control.BackgroundProperty, _selected) } });
+        var pane = NewStyle<TabControl>((Control.BackgroundProperty, _back), (Control.ForegroundProperty, _fore),
+            (Control.BorderBrushProperty, _border), (Control.PaddingProperty, new Thickness(0)));
         return new ResourceDictionary { { BackgroundKey, _back }, { PaneStyleKey, pane }, { TabStyleKey, tab } };
     }
 
+    private static Brush ToBrush(string color) => new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
+
+    private static Style NewStyle<T>(params (DependencyProperty Property, object Value)[] setters)
+    {
+        var style = new Style(typeof(T));
+        foreach (var (property, value) in setters) style.Setters.Add(new Setter(property, value));
+        return style;
+    }
+
+    // A flat tab: its header on its Background.
     private static ControlTemplate CreateTabTemplate()
     {
         var border = new FrameworkElementFactory(typeof(Border));
