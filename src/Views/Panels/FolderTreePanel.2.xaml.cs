@@ -6,8 +6,6 @@ namespace MaterialManager.Views.Panels;
 
 public partial class FolderTreePanel : UserControl
 {
-    public FolderTreePanel() => InitializeComponent();
-
     private void TreeView_ItemSelected(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
         if (DataContext is FolderTreeViewModel vm)

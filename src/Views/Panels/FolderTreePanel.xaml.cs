@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using MaterialManager.Services;
 using MaterialManager.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace MaterialManager.Views.Panels;
 
@@ -18,6 +20,7 @@ public partial class FolderTreePanel : UserControl
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
             Title = "監視フォルダを選択してください",
+            InitialDirectory = ((App)Application.Current).Services.GetRequiredService<SettingsService>().LoadSettings().DefaultScanFolder,
             ValidateNames = false,
             CheckFileExists = false,
             CheckPathExists = true,
