@@ -433,6 +433,7 @@ public class AssetScannerService
         // Build hash -> asset lookup
         var hashToAsset = missingAssets
             .Where(a => a.FileHash is not null)
+            .DistinctBy(a => a.FileHash)
             .ToDictionary(a => a.FileHash!, a => a);
 
         if (hashToAsset.Count == 0) return 0;
