@@ -38,15 +38,11 @@ public class ProjectService
         await db.SaveChangesAsync();
     }
 
-    /// <summary>プロジェクトを削除する。素材はライブラリに残り、使用回数だけ更新される。</summary>
+    /// <summary>プロジェクトを削除する。使用記録は一緒に消え、素材はライブラリに残る。</summary>
     public async Task DeleteProjectAsync(Guid id)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
-        var assetIds = await db.AssetUsages.Where(u => u.ProjectId == id).Select(u => u.AssetId).ToListAsync();
-        await db.AssetUsages.Where(u => u.ProjectId == id).ExecuteDeleteAsync();
         await db.Projects.Where(p => p.Id == id).ExecuteDeleteAsync();
-        await db.Assets.Where(a => assetIds.Contains(a.Id))
-            .ExecuteUpdateAsync(s => s.SetProperty(a => a.UsageCount, a => db.AssetUsages.Count(u => u.AssetId == a.Id)));
     }
 
     /// <summary>素材をプロジェクトに追加する。追加済みなら何もしない。</summary>
@@ -56,16 +52,12 @@ public class ProjectService
         if (await db.AssetUsages.AnyAsync(u => u.ProjectId == projectId && u.AssetId == assetId)) return;
         db.AssetUsages.Add(new AssetUsage { ProjectId = projectId, AssetId = assetId });
         await db.SaveChangesAsync();
-        await db.Assets.Where(a => a.Id == assetId)
-            .ExecuteUpdateAsync(s => s.SetProperty(a => a.UsageCount, a => db.AssetUsages.Count(u => u.AssetId == a.Id)));
     }
 
     public async Task RemoveAssetFromProjectAsync(Guid projectId, Guid assetId)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
         await db.AssetUsages.Where(u => u.ProjectId == projectId && u.AssetId == assetId).ExecuteDeleteAsync();
-        await db.Assets.Where(a => a.Id == assetId)
-            .ExecuteUpdateAsync(s => s.SetProperty(a => a.UsageCount, a => db.AssetUsages.Count(u => u.AssetId == a.Id)));
     }
 
     /// <summary>プロジェクトの素材をタグ・メタデータ付きでファイル名順に返す。</summary>

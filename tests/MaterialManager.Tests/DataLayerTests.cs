@@ -3,7 +3,6 @@ using MaterialManager.Models;
 using MaterialManager.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Xunit;
 
 namespace MaterialManager.Tests;
 
@@ -100,7 +99,7 @@ public class DataLayerTests
         await using (var db = s.CreateDb())
         {
             foreach (var table in new[] { "Assets", "AssetMetadataSet", "AssetUsages", "AssetTag", "AssetCollection" })
-                Assert.Equal(0, await db.Database.SqlQueryRaw<int>($"SELECT COUNT(*) AS Value FROM \"{table}\"").SingleAsync());
+                Assert.Equal(0, await db.Database.SqlQueryRaw<int>("SELECT COUNT(*) AS Value FROM \"" + table + "\"").SingleAsync());
             Assert.Equal(3, await db.Tags.CountAsync() + await db.Projects.CountAsync() + await db.Collections.CountAsync());
         }
     }

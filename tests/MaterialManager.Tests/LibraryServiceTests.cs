@@ -4,7 +4,6 @@ using System.Text.Json;
 using MaterialManager.Models;
 using Microsoft.VisualBasic.FileIO;
 using MaterialManager.Services;
-using Xunit;
 
 namespace MaterialManager.Tests;
 
@@ -61,7 +60,6 @@ public class LibraryServiceTests
         {
             await using var db = s.CreateDb();
             Assert.Equal(expected, db.AssetUsages.Count(u => u.AssetId == asset.Id));
-            Assert.Equal(expected, db.Assets.Single(x => x.Id == asset.Id).UsageCount);
         }
 
         Assert.Equal(["a.wav", "b.wav"], Names(await projects.GetProjectAssetsAsync(film.Id)));
