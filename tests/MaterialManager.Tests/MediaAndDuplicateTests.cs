@@ -6,8 +6,6 @@ namespace MaterialManager.Tests;
 
 public class MediaAndDuplicateTests
 {
-    // TestServices deletes settings.json, which throws while %APPDATA%/MaterialManager does not exist yet.
-
     [Fact]
     public async Task RelinkByHash_FindsMovedFilesByContent()
     {

@@ -33,8 +33,6 @@ internal static class AssetRows
 
 public class ScannerTests
 {
-    // TestServices deletes settings.json, which throws while %APPDATA%/MaterialManager does not exist yet.
-
     [Fact]
     public async Task RemovedAssetStaysExcluded_AlsoForANewScanner()
     {
