@@ -53,10 +53,7 @@ public class CollectionService
     public async Task DeleteCollectionAsync(Guid id)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
-        var collection = await db.Collections.Include(c => c.Assets).FirstOrDefaultAsync(c => c.Id == id);
-        if (collection == null) return;
-        db.Collections.Remove(collection);
-        await db.SaveChangesAsync();
+        await db.Collections.Where(c => c.Id == id).ExecuteDeleteAsync();
     }
 
     /// <summary>アセットをコレクションに追加する。追加済みなら何もしない。</summary>

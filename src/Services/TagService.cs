@@ -44,10 +44,7 @@ public class TagService
     public async Task DeleteTagAsync(Guid id)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
-        var tag = await db.Tags.Include(t => t.Assets).FirstOrDefaultAsync(t => t.Id == id);
-        if (tag == null) return;
-        db.Tags.Remove(tag);
-        await db.SaveChangesAsync();
+        await db.Tags.Where(t => t.Id == id).ExecuteDeleteAsync();
     }
 
     /// <summary>アセットのタグを指定したタグだけにする（存在しない ID は無視）。</summary>
