@@ -430,6 +430,15 @@ public class AssetScannerService
 
     public async Task<int> RelinkMissingByHashAsync(IReadOnlyList<Asset> missingAssets, string searchFolder)
     {
+        // The library's hashes: those computed in the background this session are in the database only
+        await using (var db = await _dbFactory.CreateDbContextAsync())
+        {
+            var ids = missingAssets.Select(a => a.Id).ToList();
+            var stored = await db.Assets.Where(a => ids.Contains(a.Id)).ToDictionaryAsync(a => a.Id, a => a.FileHash);
+            foreach (var asset in missingAssets)
+                asset.FileHash = stored.GetValueOrDefault(asset.Id) ?? asset.FileHash;
+        }
+
         // Build hash -> asset lookup
         var hashToAsset = missingAssets
             .Where(a => a.FileHash is not null)

@@ -692,9 +692,9 @@ public partial class AssetBrowserViewModel : ViewModelBase
             asset.Author         = author;
             asset.Copyright      = copyright;
             asset.CreditRequired = creditRequired;
-            // Attaches the in-memory objects and marks only these three properties as modified, so
-            // the update writes only these three columns.
-            db.Assets.Attach(asset);
+            // Attaches each asset alone (not its tags and their assets) and marks only these three
+            // properties as modified, so the update writes only these three columns.
+            db.Entry(asset).State = EntityState.Unchanged;
             db.Entry(asset).Property(a => a.Author).IsModified = true;
             db.Entry(asset).Property(a => a.Copyright).IsModified = true;
             db.Entry(asset).Property(a => a.CreditRequired).IsModified = true;
@@ -714,7 +714,7 @@ public partial class AssetBrowserViewModel : ViewModelBase
     {
         asset.IsFavorite = !asset.IsFavorite;
         await using var db = await _dbFactory.CreateDbContextAsync();
-        db.Assets.Attach(asset);
+        db.Entry(asset).State = EntityState.Unchanged;
         db.Entry(asset).Property(a => a.IsFavorite).IsModified = true;
         await db.SaveChangesAsync();
         db.Entry(asset).State = EntityState.Detached;

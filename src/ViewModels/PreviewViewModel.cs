@@ -233,7 +233,7 @@ public partial class PreviewViewModel : ViewModelBase
         if (Asset is null) return;
         Asset.Note = Note;
         await using var db = await _dbFactory.CreateDbContextAsync();
-        db.Assets.Attach(Asset);
+        db.Entry(Asset).State = EntityState.Unchanged;
         db.Entry(Asset).Property(a => a.Note).IsModified = true;
         await db.SaveChangesAsync();
         db.Entry(Asset).State = EntityState.Detached;
@@ -247,7 +247,7 @@ public partial class PreviewViewModel : ViewModelBase
         Asset.Copyright = string.IsNullOrWhiteSpace(Copyright) ? null : Copyright;
         Asset.CreditRequired = CreditRequired;
         await using var db = await _dbFactory.CreateDbContextAsync();
-        db.Assets.Attach(Asset);
+        db.Entry(Asset).State = EntityState.Unchanged;
         db.Entry(Asset).Property(a => a.Author).IsModified = true;
         db.Entry(Asset).Property(a => a.Copyright).IsModified = true;
         db.Entry(Asset).Property(a => a.CreditRequired).IsModified = true;

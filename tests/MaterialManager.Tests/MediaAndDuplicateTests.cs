@@ -16,6 +16,7 @@ public class MediaAndDuplicateTests
             var path = t.WriteWav($"old/{seed}.wav", seed);
             var asset = await t.AddRowAsync(path, await FileHashService.ComputeHashAsync(path));
             asset.IsFileMissing = true;
+            asset.FileHash = null; // as the browser's objects: the hash is in the row only
             assets.Add(asset);
         }
         var search = Directory.CreateDirectory(Path.Combine(t.Folder, "search", "sub")).Parent!.FullName;
