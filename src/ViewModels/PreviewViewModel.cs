@@ -163,6 +163,7 @@ public partial class PreviewViewModel : ViewModelBase
         Application.Current.Dispatcher.BeginInvoke(() =>
         {
             asset.Metadata = metadata;
+            OnPropertyChanged(nameof(Asset)); // Asset.Metadata.* bindings (duration, codec, fps)
             OnPropertyChanged(nameof(ImageResolution));
             OnPropertyChanged(nameof(AudioInfo));
             OnPropertyChanged(nameof(SampleRateDisplay));
