@@ -434,7 +434,9 @@ public class AssetScannerService
         await using (var db = await _dbFactory.CreateDbContextAsync())
         {
             var ids = missingAssets.Select(a => a.Id).ToList();
-            var stored = await db.Assets.Where(a => ids.Contains(a.Id)).ToDictionaryAsync(a => a.Id, a => a.FileHash);
+            var stored = await db.Assets.Where(a => ids.Contains(a.Id))
+                .Select(a => new { a.Id, a.FileHash })
+                .ToDictionaryAsync(a => a.Id, a => a.FileHash);
             foreach (var asset in missingAssets)
                 asset.FileHash = stored.GetValueOrDefault(asset.Id) ?? asset.FileHash;
         }
