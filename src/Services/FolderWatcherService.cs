@@ -85,7 +85,7 @@ public class FolderWatcherService : IDisposable
         try
         {
             await Task.Delay(delay, cts.Token);
-            _debounceTokens.TryRemove(key, out _);
+            _debounceTokens.TryRemove(KeyValuePair.Create(key, cts)); // a newer event's token stays
             cts.Dispose();
             await action();
         }

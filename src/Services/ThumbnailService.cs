@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using MaterialManager.Models;
 
 namespace MaterialManager.Services;
@@ -88,7 +89,11 @@ public class ThumbnailService
                 player.Play();
                 player.Pause();
                 player.Position = TimeSpan.FromSeconds(1);
-                Thread.Sleep(500);
+                // Wait 500 ms while running this thread's dispatcher, which delivers the player's open and seek
+                var frame = new DispatcherFrame();
+                new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Normal,
+                    (s, _) => { ((DispatcherTimer)s!).Stop(); frame.Continue = false; }, Dispatcher.CurrentDispatcher);
+                Dispatcher.PushFrame(frame);
 
                 if (player.NaturalVideoWidth <= 0) { tcs.SetResult(null); return; }
 

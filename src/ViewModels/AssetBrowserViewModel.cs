@@ -463,9 +463,10 @@ public partial class AssetBrowserViewModel : ViewModelBase
                     UseShellExecute = true,
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // 権限不足・実行不可などの場合はスキップ
+                // 権限不足・実行不可などの場合はログに残してスキップ
+                _log.Warning($"外部アプリで開けません: {executablePath} 「{asset.FileName}」: {ex.Message}");
             }
         }
     }

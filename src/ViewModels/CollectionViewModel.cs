@@ -42,8 +42,8 @@ public partial class CollectionViewModel : ViewModelBase
         _log = log;
     }
 
-    // ① 選択が変わったら CollectionAssets を更新（通常／スマート判定）
-    partial void OnSelectedCollectionChanged(Collection? value) => _ = RefreshAssetsAsync(value);
+    // ① 選択が変わったら CollectionAssets を更新（通常／スマート判定）。失敗はアプリのエラー表示へ
+    async partial void OnSelectedCollectionChanged(Collection? value) => await RefreshAssetsAsync(value);
 
     // ② コレクション内アセットの選択でプレビューを更新
     partial void OnSelectedCollectionAssetChanged(Asset? value) => _preview.ShowPreview(value);
@@ -72,6 +72,8 @@ public partial class CollectionViewModel : ViewModelBase
         else
             assets = await _collectionService.GetCollectionAssetsAsync(collection.Id);
 
+        // 読み込み中に別のコレクションが選ばれたら、そちらの読み込みに任せる
+        if (collection != SelectedCollection) return;
         foreach (var a in assets) CollectionAssets.Add(a);
     }
 
@@ -168,7 +170,8 @@ public partial class CollectionViewModel : ViewModelBase
     {
         if (SelectedCollection is null) return;
 
-        var name = SelectedCollection.Name;
+        var collection = SelectedCollection;
+        var name = collection.Name;
         var result = MessageBox.Show(
             string.Format(
                 L("CP.Msg.DeleteConfirm", "「{0}」を削除しますか？"), name),
@@ -178,9 +181,9 @@ public partial class CollectionViewModel : ViewModelBase
 
         if (result != MessageBoxResult.Yes) return;
 
-        await _collectionService.DeleteCollectionAsync(SelectedCollection.Id);
-        Collections.Remove(SelectedCollection);
-        SelectedCollection = null;
+        await _collectionService.DeleteCollectionAsync(collection.Id);
+        Collections.Remove(collection);
+        if (SelectedCollection == collection) SelectedCollection = null;
         _log.Info($"コレクション削除: 「{name}」");
     }
 
@@ -262,12 +265,13 @@ public partial class CollectionViewModel : ViewModelBase
     {
         if (SelectedCollection is null || SelectedCollectionAsset is null) return;
 
-        var fileName = SelectedCollectionAsset.FileName;
+        var asset = SelectedCollectionAsset;
+        var fileName = asset.FileName;
         var collectionName = SelectedCollection.Name;
 
         await _collectionService.RemoveAssetFromCollectionAsync(
-            SelectedCollection.Id, SelectedCollectionAsset.Id);
-        CollectionAssets.Remove(SelectedCollectionAsset);
+            SelectedCollection.Id, asset.Id);
+        CollectionAssets.Remove(asset);
         SelectedCollectionAsset = null;
 
         _log.Info($"コレクションから除去: 「{fileName}」←「{collectionName}」");

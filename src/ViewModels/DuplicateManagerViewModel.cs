@@ -138,9 +138,9 @@ public partial class DuplicateManagerViewModel : ObservableObject
                     {
                         File.Delete(asset.FilePath);
                     }
-                    catch (IOException)
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                     {
-                        // Adobe 等でファイルが開かれている場合はスキップ（DB も削除しない）
+                        // Adobe 等でファイルが開かれている・読み取り専用・アクセス拒否の場合はスキップ（DB も削除しない）
                         locked.Add(Path.GetFileName(asset.FilePath));
                         continue;
                     }
@@ -150,7 +150,7 @@ public partial class DuplicateManagerViewModel : ObservableObject
 
             int deleted = toDelete.Count - locked.Count;
             StatusText = locked.Count > 0
-                ? $"{deleted} 件削除。{locked.Count} 件はファイルが使用中のためスキップしました。"
+                ? $"{deleted} 件削除。{locked.Count} 件はファイルを削除できない（使用中・アクセス拒否）ためスキップしました。"
                 : $"{deleted} 件を削除しました。";
 
             await LoadDuplicateGroupsAsync();

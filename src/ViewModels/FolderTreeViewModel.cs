@@ -117,6 +117,6 @@ public partial class WatchFolderItemViewModel : ViewModelBase
     {
         Id = folder.Id;
         Path = folder.Path;
-        _displayName = System.IO.Path.GetFileName(folder.Path.TrimEnd('\\', '/')) ?? folder.Path;
+        _displayName = System.IO.Path.GetFileName(folder.Path.TrimEnd('\\', '/')) is { Length: > 0 } name ? name : folder.Path;
     }
 }

@@ -192,6 +192,7 @@ public partial class PreviewViewModel : ViewModelBase
             return;
         }
         var projects = await _projectService.GetProjectsByAssetAsync(asset.Id);
+        if (Asset != asset) return; // another asset was shown meanwhile: its own load fills the list
         foreach (var p in projects)
             UsedInProjects.Add(p);
         OnPropertyChanged(nameof(HasNoUsedProject));

@@ -76,9 +76,12 @@ public partial class ProjectViewModel : ViewModelBase
         // Clearing comes before the null check, so deselecting a project always leaves the asset
         // list empty.
         ProjectAssets.Clear();
-        if (SelectedProject == null) return;
+        var project = SelectedProject;
+        if (project == null) return;
 
-        var assets = await _projectService.GetProjectAssetsAsync(SelectedProject.Id);
+        var assets = await _projectService.GetProjectAssetsAsync(project.Id);
+        // Another project selected meanwhile has cleared the list and fills it with its own assets.
+        if (SelectedProject != project) return;
         foreach (var asset in assets) ProjectAssets.Add(asset);
     }
 
@@ -139,19 +142,19 @@ public partial class ProjectViewModel : ViewModelBase
     private async Task RenameProjectAsync()
     {
         if (SelectedProject == null) return;
-        var oldName = SelectedProject.Name;
+        var project = SelectedProject;
+        var oldName = project.Name;
         var name = Microsoft.VisualBasic.Interaction.InputBox(
             L("PR.InputBox.RenamePrompt", "新しい名前を入力してください"),
             L("PR.InputBox.RenameTitle", "プロジェクト名変更"), oldName);
         // A cancelled, blank or unchanged name ends here with no service call.
         if (string.IsNullOrWhiteSpace(name) || name == oldName) return;
 
-        await _projectService.RenameProjectAsync(SelectedProject.Id, name);
+        await _projectService.RenameProjectAsync(project.Id, name);
 
         // ObservableCollection に Rename を通知する手段がないので、
         // 同じオブジェクトを一度削除して再挿入してリストに再描画させる
-        SelectedProject.Name = name;
-        var project = SelectedProject;
+        project.Name = name;
         var index = Projects.IndexOf(project);
         if (index >= 0)
         {
@@ -191,12 +194,13 @@ public partial class ProjectViewModel : ViewModelBase
 
         // The names are captured first because the selected asset is cleared below and is needed
         // for the log.
-        var fileName = SelectedProjectAsset.FileName;
+        var asset = SelectedProjectAsset;
+        var fileName = asset.FileName;
         var projectName = SelectedProject.Name;
-        await _projectService.RemoveAssetFromProjectAsync(SelectedProject.Id, SelectedProjectAsset.Id);
+        await _projectService.RemoveAssetFromProjectAsync(SelectedProject.Id, asset.Id);
         // The local collection is updated instead of reloading, which works because the selected
         // asset is the same object held in ProjectAssets.
-        ProjectAssets.Remove(SelectedProjectAsset);
+        ProjectAssets.Remove(asset);
         // Clearing the selection also calls ShowPreview with null through the change hook.
         SelectedProjectAsset = null;
         _log.Info($"プロジェクトから除去: 「{fileName}」←「{projectName}」");
@@ -291,10 +295,10 @@ public partial class ProjectViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// The load task is discarded, so the setter returns before the assets arrive, and any
-    /// exception from the load is not observed here.
+    /// The setter returns before the assets arrive; an exception from the load reaches the
+    /// application's unhandled-error handler.
     /// </summary>
-    partial void OnSelectedProjectChanged(Project? value) => _ = RefreshProjectAssetsAsync();
+    async partial void OnSelectedProjectChanged(Project? value) => await RefreshProjectAssetsAsync();
     /// <summary>
     /// Every change in the asset selection is passed on, including null.
     /// </summary>

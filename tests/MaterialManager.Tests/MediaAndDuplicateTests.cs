@@ -113,15 +113,20 @@ public class MediaAndDuplicateTests
         File.Copy(c, d);
         await t.AddRowAsync(d, registeredAt: start.AddSeconds(3));
         await vm.RecalculateHashesCommand.ExecuteAsync(null);
+        const string denied = "/proc/version"; // a file that even root may not delete
+        await t.AddRowAsync(denied, (await t.RowsAsync()).Single(r => r.FilePath == c).FileHash, start.AddSeconds(-1));
         await vm.ScanDuplicatesCommand.ExecuteAsync(null);
         group = Assert.Single(vm.DuplicateGroups);
-        group.SetKept(group.Items[1]);
+        Assert.Equal([denied, c, d], group.Items.Select(i => i.Asset.FilePath));
+        group.SetKept(group.Items[2]);
         vm.DeleteMode = DeleteModeEnum.Disk;
-        await vm.DeleteDuplicatesCommand.ExecuteAsync(null);
+        await vm.DeleteDuplicatesCommand.ExecuteAsync(null); // the access error skips that file alone
 
-        Assert.Equal([a, d], (await t.RowsAsync()).Select(r => r.FilePath).Order());
+        Assert.Equal([denied, a, d], (await t.RowsAsync()).Select(r => r.FilePath).Order());
         Assert.False(File.Exists(c));
         Assert.True(File.Exists(d));
+        Assert.StartsWith("1 件削除。1 件は", vm.StatusText);
+        Assert.Single(vm.DuplicateGroups);
     }
 
     [Fact]

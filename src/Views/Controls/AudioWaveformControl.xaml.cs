@@ -65,7 +65,10 @@ public partial class AudioWaveformControl : UserControl
 		if (string.IsNullOrEmpty(path) || !File.Exists(path))
 			return;
 
-		_peaks = await Task.Run(() => ReadPeaks(path, SampleCount));
+		var peaks = await Task.Run(() => ReadPeaks(path, SampleCount));
+		if (path != FilePath)
+			return; // 読み込み中に別のファイルへ切り替わった
+		_peaks = peaks;
 
 		PlaceholderText.Visibility = Visibility.Collapsed;
 		RenderWaveform();
@@ -223,7 +226,7 @@ public partial class AudioWaveformControl : UserControl
 					fs.Seek(chunkEnd, SeekOrigin.Begin);
 			}
 
-			if (dataStart == 0)
+			if (dataStart == 0 || (bitsPerSample != 16 && bitsPerSample != 8))
 				return null;
 
 			// サンプルを読んで区画ごとの最大値を求める

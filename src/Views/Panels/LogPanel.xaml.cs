@@ -11,8 +11,12 @@ public partial class LogPanel : UserControl
     {
         InitializeComponent();
 
-        DataContextChanged +=
-            (_, _) => SubscribeToEntries();
+        DataContextChanged += (_, e) =>
+        {
+            if (e.OldValue is LogViewModel old)
+                old.Entries.CollectionChanged -= OnEntriesChanged;
+            SubscribeToEntries();
+        };
     }
 
     private void SubscribeToEntries()
