@@ -143,21 +143,20 @@ public class AssetScannerService
 
             foreach (var asset in batch)
             {
-                var captured = asset;
                 _ = Task.Run(async () =>
                 {
-                    var thumbPath = await _thumbnailService.GenerateAsync(captured);
+                    var thumbPath = await _thumbnailService.GenerateAsync(asset);
                     if (thumbPath is not null)
                     {
                         try
                         {
                             await using var ctx = await _dbFactory.CreateDbContextAsync();
-                            var dbAsset = await ctx.Assets.FindAsync(captured.Id);
+                            var dbAsset = await ctx.Assets.FindAsync(asset.Id);
                             if (dbAsset is not null)
                             {
                                 dbAsset.ThumbnailPath = thumbPath;
                                 await ctx.SaveChangesAsync();
-                                Application.Current.Dispatcher.BeginInvoke(() => captured.ThumbnailPath = thumbPath);
+                                Application.Current.Dispatcher.BeginInvoke(() => asset.ThumbnailPath = thumbPath);
                             }
                             else
                             {
@@ -171,11 +170,11 @@ public class AssetScannerService
                 });
                 _ = Task.Run(async () =>
                 {
-                    var hash = await FileHashService.ComputeHashAsync(captured.FilePath);
+                    var hash = await FileHashService.ComputeHashAsync(asset.FilePath);
                     if (hash is not null)
                     {
                         await using var ctx = await _dbFactory.CreateDbContextAsync();
-                        var dbAsset = await ctx.Assets.FindAsync(captured.Id);
+                        var dbAsset = await ctx.Assets.FindAsync(asset.Id);
                         if (dbAsset is not null)
                         {
                             dbAsset.FileHash = hash;
@@ -183,7 +182,7 @@ public class AssetScannerService
                         }
                     }
                 });
-                _ = ExtractAndSaveMetadataAsync(captured);
+                _ = ExtractAndSaveMetadataAsync(asset);
                 AssetAdded?.Invoke(asset);
             }
 
@@ -416,10 +415,10 @@ public class AssetScannerService
                 try
                 {
                     await using var ctx = await _dbFactory.CreateDbContextAsync();
-                    var dbAsset2 = await ctx.Assets.FindAsync(asset.Id);
-                    if (dbAsset2 is not null)
+                    var storedAsset = await ctx.Assets.FindAsync(asset.Id);
+                    if (storedAsset is not null)
                     {
-                        dbAsset2.ThumbnailPath = thumbPath;
+                        storedAsset.ThumbnailPath = thumbPath;
                         await ctx.SaveChangesAsync();
                     }
                 }

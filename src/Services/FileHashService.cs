@@ -46,8 +46,8 @@ public class FileHashService
     /// </summary>
     public async Task ComputeMissingHashesAsync(IProgress<(int Done, int Total)>? progress = null, CancellationToken ct = default)
     {
-        await using var db0 = await _dbFactory.CreateDbContextAsync(ct);
-        var items = await db0.Assets
+        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        var items = await db.Assets
             .Where(a => a.FileHash == null)
             .Select(a => new { a.Id, a.FilePath })
             .ToListAsync(ct);
@@ -88,12 +88,12 @@ public class FileHashService
     }
 
     /// <summary>
-    /// 全アセットのファイルハッシュを計算して DB を更新する（非同期・並列4件）。
+    /// 全アセットのファイルハッシュを計算して DB を更新する（非同期・並列数は設定の MaxConcurrency）。
     /// </summary>
     public async Task ComputeAllHashesAsync(IProgress<(int Done, int Total)>? progress = null, CancellationToken ct = default)
     {
-        await using var db0 = await _dbFactory.CreateDbContextAsync(ct);
-        var items = await db0.Assets
+        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        var items = await db.Assets
             .Select(a => new { a.Id, a.FilePath })
             .ToListAsync(ct);
 
