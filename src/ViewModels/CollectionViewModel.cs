@@ -42,10 +42,10 @@ public partial class CollectionViewModel : ViewModelBase
         _log = log;
     }
 
-    // ① 選択が変わったら CollectionAssets を更新（通常／スマート判定）。失敗はアプリのエラー表示へ
+    // 選択が変わったら CollectionAssets を更新（通常／スマート判定）。失敗はアプリのエラー表示へ
     async partial void OnSelectedCollectionChanged(Collection? value) => await RefreshAssetsAsync(value);
 
-    // ② コレクション内アセットの選択でプレビューを更新
+    // コレクション内アセットの選択でプレビューを更新
     partial void OnSelectedCollectionAssetChanged(Asset? value) => _preview.ShowPreview(value);
 
     /// <summary>コレクション内アセットを再生する。選択中の1件のみ対象。</summary>

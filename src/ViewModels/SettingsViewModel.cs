@@ -8,7 +8,7 @@ using Microsoft.Win32;
 namespace MaterialManager.ViewModels;
 
 /// <summary>
-/// 設定ダイアログ用 ViewModel（REQ-054）。
+/// 設定ダイアログ用 ViewModel。
 /// </summary>
 public partial class SettingsViewModel : ViewModelBase
 {
@@ -55,7 +55,7 @@ public partial class SettingsViewModel : ViewModelBase
         foreach (var a in s.ExternalApps) ExternalApps.Add(a);
     }
 
-    /// <summary>REQ-010: デフォルトフォルダの参照。</summary>
+    /// <summary>デフォルトフォルダの参照。</summary>
     [RelayCommand]
     private void BrowseDefaultFolder()
     {
@@ -69,7 +69,7 @@ public partial class SettingsViewModel : ViewModelBase
         if (dlg.ShowDialog() == true) DefaultScanFolder = dlg.FolderName;
     }
 
-    /// <summary>REQ-055: 外部アプリ実行ファイルの参照。</summary>
+    /// <summary>外部アプリ実行ファイルの参照。</summary>
     [RelayCommand]
     private void BrowseAppPath()
     {
@@ -81,7 +81,7 @@ public partial class SettingsViewModel : ViewModelBase
         if (dlg.ShowDialog() == true) NewAppPath = dlg.FileName;
     }
 
-    /// <summary>REQ-055: 外部アプリを追加する。</summary>
+    /// <summary>外部アプリを追加する。</summary>
     [RelayCommand]
     private void AddExternalApp()
     {
@@ -96,7 +96,7 @@ public partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private void RemoveExternalApp(ExternalApp app) => ExternalApps.Remove(app);
 
-    /// <summary>REQ-054: 設定を保存して閉じる。</summary>
+    /// <summary>設定を保存して閉じる。</summary>
     [RelayCommand]
     private void Save()
     {
