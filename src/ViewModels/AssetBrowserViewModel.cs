@@ -262,9 +262,8 @@ public partial class AssetBrowserViewModel : ViewModelBase
     {
         // 言語切替時にソート表示名だけ更新（Keyと比較ロジックは変えない）
         var currentKey = SelectedSortOption?.Key;
-        var all = SortOption.CreateAll();
         SortKeyOptions.Clear();
-        foreach (var o in all) SortKeyOptions.Add(o);
+        foreach (var o in SortOption.CreateAll()) SortKeyOptions.Add(o);
         SelectedSortOption = SortKeyOptions.FirstOrDefault(o => o.Key == currentKey) ?? SortKeyOptions[0];
     }
 

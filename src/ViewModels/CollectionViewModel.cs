@@ -116,13 +116,12 @@ public partial class CollectionViewModel : ViewModelBase
     private async Task CreateSmartCollection()
     {
         // 現在の検索・フィルタ条件を組み立てる
-        var tagIds = _assetBrowser.SelectedTagIds.ToList();
         var filter = new SmartCollectionFilter
         {
             SearchText      = _assetBrowser.SearchText,
             TypeFilter      = _assetBrowser.SelectedTypeFilter,
             FavoritesOnly   = _assetBrowser.ShowFavoritesOnly,
-            TagIds          = tagIds
+            TagIds          = _assetBrowser.SelectedTagIds.ToList()
         };
 
         // デフォルト名: 最初に意味のある条件から生成

@@ -52,8 +52,7 @@ public partial class FolderTreeViewModel : ViewModelBase
         if (WatchFolders.Any(f => f.Path.Equals(path, StringComparison.OrdinalIgnoreCase))) return;
 
         var folder = await _watchFolderService.AddAsync(path, _settingsService.LoadSettings().RecursiveScan);
-        var vm = new WatchFolderItemViewModel(folder);
-        WatchFolders.Add(vm);
+        WatchFolders.Add(new WatchFolderItemViewModel(folder));
         _log.Info($"監視フォルダ追加: {path}");
 
         _watcher.Watch(folder);

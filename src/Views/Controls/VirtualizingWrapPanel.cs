@@ -152,8 +152,7 @@ public class VirtualizingWrapPanel : VirtualizingPanel, IScrollInfo
         {
             for (int i = _firstIndex; i <= _lastIndex; i++, childIndex++)
             {
-                bool isNew;
-                var child = (UIElement)generator.GenerateNext(out isNew)!;
+                var child = (UIElement)generator.GenerateNext(out bool isNew)!;
                 if (isNew)
                 {
                     if (childIndex >= InternalChildren.Count)

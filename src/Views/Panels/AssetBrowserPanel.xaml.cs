@@ -221,8 +221,7 @@ public partial class AssetBrowserPanel : UserControl
         if (clickedItem is not Asset clicked)
             return;
 
-        var isAlreadySelected = vm.SelectedAssets.Any(a => a.Id == clicked.Id);
-        if (isAlreadySelected)
+        if (vm.SelectedAssets.Any(a => a.Id == clicked.Id))
         {
             _dragAssets = vm.SelectedAssets.ToArray();
         }

@@ -77,8 +77,7 @@ public partial class CollectionPanel : UserControl
 
     private static T? GetItemAtPoint<T>(ListBox listBox, Point point) where T : class
     {
-        var inputHit = listBox.InputHitTest(point);
-        DependencyObject? dep = inputHit as DependencyObject;
+        var dep = listBox.InputHitTest(point) as DependencyObject;
         while (dep != null)
         {
             if (dep is ListBoxItem lbItem && lbItem.DataContext is T item)

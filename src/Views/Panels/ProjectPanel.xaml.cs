@@ -24,8 +24,7 @@ public partial class ProjectPanel : UserControl
         ClearHighlight();
 
         // マウス座標のヒットテストで ListBoxItem を探す
-        var result = ProjectListBox.InputHitTest(point);
-        var target = result as DependencyObject;
+        var target = ProjectListBox.InputHitTest(point) as DependencyObject;
 
         while (target is not null)
         {
